@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -18,7 +19,7 @@ static class Harness {
     internal const string WrongKey = Dna + "," + Release + ",ffffffffffffffffffffffffffffffff";
     internal const string Unregistered = "FEDCBA9876543210FEDCBA98," + Release + ",000102030405060708090a0b0c0d0e0f";
     internal static readonly string Root = FindRoot(AppDomain.CurrentDomain.BaseDirectory);
-    static readonly Dictionary<string, string> servers = new Dictionary<string, string>();
+    static readonly BlockingCollection<Action> ui = UiThread();
 
     static string FindRoot(string folder) {
         return File.Exists(Path.Combine(folder, "stubs", "server.py")) ? folder : FindRoot(Path.GetDirectoryName(folder.TrimEnd('/')));
@@ -32,18 +33,6 @@ static class Harness {
         if (json == null) File.Delete(path); else File.WriteAllText(path, json);
         Program.ConfigurationError = null;
         Program.LoadConfiguration();
-    }
-
-    // the server stand-in in this mode, started once; returns its base address
-    internal static string Server(string mode) {
-        if (!servers.ContainsKey(mode)) {
-            int port = mode == "production" ? 18444 : 18443;
-            var server = Process.Start(new ProcessStartInfo("python3", string.Format("stubs/server.py --mode {0} --port {1} --cert build/tls.pem --key build/tls.key", mode, port)) { WorkingDirectory = Root, UseShellExecute = false, RedirectStandardOutput = true });
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => server.Kill();
-            Assert.StartsWith("serving", server.StandardOutput.ReadLine());
-            servers[mode] = "https://localhost:" + port + "/";
-        }
-        return servers[mode];
     }
 
     internal static int Run(out string output, params string[] args) {
@@ -66,15 +55,24 @@ static class Harness {
         }
     }
 
-    // shows the window on a UI thread of its own and hands it to the test, as Program.Main would show it
-    internal static void Window(Action<AuthForm> drive) {
-        Exception failure = null;
-        var thread = new Thread(() => {
-            try { using (var form = new AuthForm(null)) { form.Show(); drive(form); } } catch (Exception error) { failure = error; }
-        });
+    // Mono's WinForms posts to the thread that made the first window, so every window lives on that one thread
+    static BlockingCollection<Action> UiThread() {
+        var jobs = new BlockingCollection<Action>();
+        var thread = new Thread(() => { foreach (var job in jobs.GetConsumingEnumerable()) job(); }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        thread.Join();
+        return jobs;
+    }
+
+    // shows the window and hands it to the test, as Program.Main would show it
+    internal static void Window(Action<AuthForm> drive) {
+        Exception failure = null;
+        using (var done = new ManualResetEventSlim()) {
+            ui.Add(() => {
+                try { using (var form = new AuthForm(null)) { form.Show(); drive(form); } } catch (Exception error) { failure = error; } finally { done.Set(); }
+            });
+            done.Wait();
+        }
         if (failure != null) throw new Exception(failure.Message, failure);
     }
 
@@ -98,12 +96,29 @@ static class Harness {
         timer.Dispose();
     }
 
-    internal static void WaitFor(Func<bool> done) {
+    internal static void WaitFor(Func<bool> done, Control form = null) {
         var clock = Stopwatch.StartNew();
         while (!done()) {
-            Assert.True(clock.ElapsedMilliseconds < 30000, "the window did not get there in time");
+            Assert.True(clock.ElapsedMilliseconds < 30000, "the window did not get there in time " + (form == null ? "" : string.Join("|", Controls(form).Select(c => c.Text))));
             Application.DoEvents();
             Thread.Sleep(20);
         }
     }
+}
+
+// the server stand-in, one for each mode, stopped when the tests that use it are done
+public sealed class Servers : IDisposable {
+    readonly Dictionary<string, Process> running = new Dictionary<string, Process>();
+
+    // starts the server in this mode once; returns its base address
+    internal string Start(string mode) {
+        int port = mode == "production" ? 18444 : 18443;
+        if (!running.ContainsKey(mode)) {
+            running[mode] = Process.Start(new ProcessStartInfo("python3", string.Format("stubs/server.py --mode {0} --port {1} --cert build/tls.pem --key build/tls.key", mode, port)) { WorkingDirectory = Harness.Root, UseShellExecute = false, RedirectStandardOutput = true });
+            Assert.StartsWith("serving", running[mode].StandardOutput.ReadLine());
+        }
+        return "https://localhost:" + port + "/";
+    }
+
+    public void Dispose() { foreach (var server in running.Values) server.Kill(); }
 }
