@@ -18,11 +18,7 @@ fi
 mkdir -p build
 gcc -O2 -Wall -shared -fPIC -o build/libsetupapi.so stubs/board.c -lcrypto -lpthread
 ln -sf libsetupapi.so build/libcfgmgr32.so
-if [ ! -f build/tls.pem ]; then
-    openssl req -x509 -newkey rsa:2048 -nodes -subj /CN=localhost -addext subjectAltName=DNS:localhost \
-        -days 3650 -keyout build/tls.key -out build/tls.pem 2>/dev/null
-fi
-cert-sync --user build/tls.pem >/dev/null
+cert-sync --user stubs/tls.pem >/dev/null
 
 if [ -z "${DISPLAY:-}" ]; then
     export DISPLAY=:$((90 + RANDOM % 100))
@@ -40,7 +36,7 @@ test)
 start)
     dotnet build Program.csproj -v q -nologo
     cp stubs/service.json bin/Debug/net48/
-    python3 stubs/server.py --mode "${2:-staging}" --cert build/tls.pem --key build/tls.key &
+    python3 stubs/server.py --mode "${2:-staging}" --cert stubs/tls.pem --key stubs/tls.key &
     server=$!
     trap 'kill $server ${xvfb:-}' EXIT
     # the registered board of stubs/boards.json unless ALVONIX_RX_BOARD says otherwise ("" for no board)

@@ -3,7 +3,7 @@
 
 Issues challenges to the boards registered in boards.json, checks their AES-128-CMAC answers and returns
 receipts signed with receipt-key.pem, whose public half is src/receipt-public-key.json.
-Usage: server.py --port 8443 --cert CERT.pem --key KEY.pem [--mode staging|production]"""
+Usage: server.py --port 8443 --cert tls.pem --key tls.key [--mode staging|production]"""
 import argparse, base64, hashlib, http.server, json, os, secrets, ssl, threading, time
 from cryptography.hazmat.primitives import cmac, hashes, serialization
 from cryptography.hazmat.primitives.asymmetric import padding

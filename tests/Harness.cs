@@ -114,7 +114,7 @@ public sealed class Servers : IDisposable {
     internal string Start(string mode) {
         int port = mode == "production" ? 18444 : 18443;
         if (!running.ContainsKey(mode)) {
-            running[mode] = Process.Start(new ProcessStartInfo("python3", string.Format("stubs/server.py --mode {0} --port {1} --cert build/tls.pem --key build/tls.key", mode, port)) { WorkingDirectory = Harness.Root, UseShellExecute = false, RedirectStandardOutput = true });
+            running[mode] = Process.Start(new ProcessStartInfo("python3", string.Format("stubs/server.py --mode {0} --port {1} --cert stubs/tls.pem --key stubs/tls.key", mode, port)) { WorkingDirectory = Harness.Root, UseShellExecute = false, RedirectStandardOutput = true });
             Assert.StartsWith("serving", running[mode].StandardOutput.ReadLine());
         }
         return "https://localhost:" + port + "/";
