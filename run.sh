@@ -21,7 +21,9 @@ ln -sf libsetupapi.so build/libcfgmgr32.so
 cert-sync --user stubs/tls.pem >/dev/null
 
 if [ -z "${DISPLAY:-}" ]; then
-    export DISPLAY=:$((90 + RANDOM % 100))
+    n=90
+    while [ -e /tmp/.X$n-lock ]; do n=$((n + 1)); done
+    export DISPLAY=:$n
     Xvfb "$DISPLAY" -screen 0 1280x800x24 >/dev/null 2>&1 &
     xvfb=$!
     trap 'kill $xvfb' EXIT

@@ -18,12 +18,8 @@ static class Harness {
     internal const string Registered = Dna + "," + Release + ",000102030405060708090a0b0c0d0e0f";
     internal const string WrongKey = Dna + "," + Release + ",ffffffffffffffffffffffffffffffff";
     internal const string Unregistered = "FEDCBA9876543210FEDCBA98," + Release + ",000102030405060708090a0b0c0d0e0f";
-    internal static readonly string Root = FindRoot(AppDomain.CurrentDomain.BaseDirectory);
+    internal static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
     static readonly BlockingCollection<Action> ui = UiThread();
-
-    static string FindRoot(string folder) {
-        return File.Exists(Path.Combine(folder, "stubs", "server.py")) ? folder : FindRoot(Path.GetDirectoryName(folder.TrimEnd('/')));
-    }
 
     internal static void Board(string board) { Environment.SetEnvironmentVariable("ALVONIX_RX_BOARD", board); }
 
@@ -96,10 +92,10 @@ static class Harness {
         timer.Dispose();
     }
 
-    internal static void WaitFor(Func<bool> done, Control form = null) {
+    internal static void WaitFor(Func<bool> done) {
         var clock = Stopwatch.StartNew();
         while (!done()) {
-            Assert.True(clock.ElapsedMilliseconds < 30000, "the window did not get there in time " + (form == null ? "" : string.Join("|", Controls(form).Select(c => c.Text))));
+            Assert.True(clock.ElapsedMilliseconds < 30000, "the window did not get there in time");
             Application.DoEvents();
             Thread.Sleep(20);
         }

@@ -20,7 +20,7 @@ public class VerificationTests : IClassFixture<Servers> {
         Harness.Board(board);
         Harness.Window(form => {
             Harness.Click(form, "开始查验");
-            Harness.WaitFor(() => Harness.Find<Button>(form, "开始查验").Enabled, form);
+            Harness.WaitFor(() => Harness.Find<Button>(form, "开始查验").Enabled);
             then(form);
         });
     }
@@ -47,9 +47,9 @@ public class VerificationTests : IClassFixture<Servers> {
             Harness.Click(form, "查看官方记录", dialog => dialog.Close());
             string url = (string)typeof(AuthForm).GetField("recordUrl", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
             var proof = (Dictionary<string, object>)typeof(AuthForm).GetField("lastProof", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-            Assert.Equal(Program.BaseUrl + "/api/aes-auth/receipt/" + Receipt(Convert.FromBase64String((string)proof["payload"]))["receipt_id"], url);
-            using (var client = new WebClient())
-                Assert.Equal(Convert.FromBase64String((string)proof["payload"]), client.DownloadData(url));
+            byte[] payload = Convert.FromBase64String((string)proof["payload"]);
+            Assert.Equal(Program.BaseUrl + "/api/aes-auth/receipt/" + Receipt(payload)["receipt_id"], url);
+            using (var client = new WebClient()) Assert.Equal(payload, client.DownloadData(url));
         });
     }
 
