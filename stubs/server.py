@@ -86,7 +86,10 @@ class Handler(http.server.BaseHTTPRequestHandler):
 
     def do_GET(self):
         receipt = self.server.authority.receipts.get(self.path[len(PREFIX + "receipt/"):]) if self.path.startswith(PREFIX + "receipt/") else None
-        self.send(200, receipt) if receipt else self.send(404, {"code": "not_found"})
+        if receipt:
+            self.send(200, receipt)
+        else:
+            self.send(404, {"code": "not_found"})
 
     def do_POST(self):
         action = {PREFIX + "challenge": self.server.authority.challenge, PREFIX + "verify": self.server.authority.verify}.get(self.path)
