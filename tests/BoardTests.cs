@@ -39,7 +39,7 @@ public class BoardTests {
     public void RespondRefusesChallengeForAnotherBoard() {
         string output;
         Harness.Board(Harness.Registered);
-        Assert.Equal(2, Respond(Challenge("FEDCBA9876543210FEDCBA98"), out output));
+        Assert.Equal(2, Respond(Challenge(Harness.UnregisteredDna), out output));
         Assert.Equal("设备身份与本次挑战不匹配，请重新验证", Program.Text(Program.Parse(output), "error"));
     }
 

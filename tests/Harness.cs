@@ -17,7 +17,7 @@ static class Harness {
     internal const string Dna = "0123456789ABCDEF01234567", Release = "abababababababababababababababababababababababababababababababab";
     internal const string Registered = Dna + "," + Release + ",000102030405060708090a0b0c0d0e0f";
     internal const string WrongKey = Dna + "," + Release + ",ffffffffffffffffffffffffffffffff";
-    internal const string Unregistered = "FEDCBA9876543210FEDCBA98," + Release + ",000102030405060708090a0b0c0d0e0f";
+    internal const string UnregisteredDna = "FEDCBA9876543210FEDCBA98", Unregistered = UnregisteredDna + "," + Release + ",000102030405060708090a0b0c0d0e0f";
     internal static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
     static readonly BlockingCollection<Action> ui = UiThread();
 

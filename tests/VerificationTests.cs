@@ -110,7 +110,7 @@ public class VerificationTests : IClassFixture<Servers> {
         var forged = Proof();
         forged["signature"] = Convert.ToBase64String(Harness.Sign(Encoding.UTF8.GetBytes("{}")));
         Assert.Equal("服务器回执签名无效，当前无法验证", refusal(forged));
-        Assert.Equal("回执与当前板卡不匹配", refusal(Proof("dna", "FEDCBA9876543210FEDCBA98")));
+        Assert.Equal("回执与当前板卡不匹配", refusal(Proof("dna", Harness.UnregisteredDna)));
         Assert.Equal("回执与本次 AES 挑战不匹配", refusal(Proof("challenge", new string('5', 32))));
         Assert.Equal("回执与本次 AES 挑战不匹配", refusal(Proof("binding", new string('5', 64))));
         Assert.StartsWith("回执时间无效", refusal(Proof("iat", Program.Now - 121)));
@@ -129,7 +129,7 @@ public class VerificationTests : IClassFixture<Servers> {
         Func<string, Dictionary<string, object>, string> refusal = (path, body) => Assert.Throws<Exception>(() => Program.Api(path, body)).Message;
         Func<string, Dictionary<string, object>> board = dna => new Dictionary<string, object>(identity) { ["dna"] = dna, ["session"] = session };
 
-        Assert.Equal("该设备或固件版本未登记，无法确认正版", refusal("challenge", board("FEDCBA9876543210FEDCBA98")));
+        Assert.Equal("该设备或固件版本未登记，无法确认正版", refusal("challenge", board(Harness.UnregisteredDna)));
         Assert.Equal("该设备的认证授权已撤销", refusal("challenge", board("89ABCDEF0123456789ABCDEF")));
         Assert.Equal("服务器拒绝了本次请求，请检查部署配置", refusal("challenge", board("not hex")));
         var challenge = Program.Api("challenge", board(Harness.Dna));
