@@ -140,7 +140,6 @@ internal sealed class AuthForm : Form
 
     private async Task Run()
     {
-        Func<Dictionary<string, object>> work = null;
         verify.Enabled = false;
         record.Enabled = false;
         export.Enabled = false;
@@ -153,7 +152,7 @@ internal sealed class AuthForm : Form
         try
         {
             if (Program.ConfigurationError != null) throw new Exception(Program.ConfigurationError);
-            if (work == null) work = () => {
+            Func<Dictionary<string, object>> work = () => {
                 Stage(0, "正在连接 PCIe 板卡并读取身份信息。");
                 var identity = Program.ReadDevice(null);
                 SafeUi(() => dna.Text = "RX  ·  DNA  " + Program.Text(identity, "dna"));
