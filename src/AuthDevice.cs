@@ -98,7 +98,7 @@ internal sealed class AuthDevice : IDisposable {
             deviceMutex = AcquireDeviceMutex(3000);
             uint instance; int interfaceFlags;
             string path = Find(out instance, out interfaceFlags);
-            handle = CreateFile(path, unchecked((uint)(-1073741824)), 3, IntPtr.Zero, 3, 0, IntPtr.Zero);
+            handle = CreateFile(path, 0xC0000000u, 3, IntPtr.Zero, 3, 0, IntPtr.Zero);
             if (handle.IsInvalid) throw new InvalidOperationException("无法打开 RX 驱动，请检查权限和设备占用");
             CheckStarted(instance, interfaceFlags);
             byte[] output = new byte[MapResultSize]; int returned;
