@@ -59,7 +59,7 @@ internal sealed class AuthForm : Form
 
         steps = new Label[4];
         string[] names = { "01  连接板卡", "02  发起查验", "03  读取应答", "04  官方核验" };
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < steps.Length; i++)
         {
             steps[i] = Label(names[i], 32 + i * 224, 400, 216, 31, 11, muted, false);
             Controls.Add(steps[i]);
@@ -118,7 +118,7 @@ internal sealed class AuthForm : Form
     {
         SafeUi(() =>
         {
-            for (int i = 0; i < 4; i++) steps[i].ForeColor = i <= stage ? blue : muted;
+            for (int i = 0; i < steps.Length; i++) steps[i].ForeColor = i <= stage ? blue : muted;
             detail.Text = text;
         });
     }
