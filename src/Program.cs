@@ -80,7 +80,7 @@ static class Program {
                 var response = ex.Response as HttpWebResponse;
                 if (response != null && response.StatusCode == HttpStatusCode.NotFound) throw new Exception("AES 验真服务尚未部署，请先完成管理端配置");
                 if (ex.Response != null) { try { using (Stream stream = ex.Response.GetResponseStream()) code = Text(Parse(ReadLimited(stream)), "code"); } catch { } }
-            } finally { if (ex.Response != null) ((IDisposable)ex.Response).Dispose(); }
+            } finally { if (ex.Response != null) ex.Response.Dispose(); }
             Dictionary<string, string> reasons = new Dictionary<string, string> { { "unregistered_or_unauthorized", "该设备或固件版本未登记，无法确认正版" }, { "device_revoked", "该设备的认证授权已撤销" }, { "response_invalid", "AES 认证未通过：设备应答与登记密钥不匹配" }, { "challenge_unavailable", "挑战已使用或过期，请重新验证" }, { "rate_limited", "验证过于频繁，请稍后重试" }, { "service_unavailable", "AES 验真服务尚未配置完成" }, { "request_denied", "服务器拒绝了本次请求，请检查部署配置" } };
             throw new Exception(reasons.ContainsKey(code) ? reasons[code] : "无法连接验真服务器，请检查网络或稍后重试");
         }
