@@ -97,7 +97,6 @@ internal sealed class AuthForm : Form
                     bmp.Save(preview);
                 }
                 Close();
-                return;
             }
         };
     }
