@@ -8,7 +8,7 @@ using System.Threading;
 using Microsoft.Win32.SafeHandles;
 
 internal sealed class AuthDevice : IDisposable {
-    const int AuthPage = 0x2000, RequiredBars = AuthPage + 256;
+    const int AuthPage = 0x2000, RequiredBarSize = AuthPage + 256;
     const uint AuthMagic = 0x4B444D41u, AuthVersion = 0x00020000u, MapBarsIoctl = 0x12C0CCu;
     const int MapResultSize = 192;
     const string DeviceMutexName = @"Global\ALVONIX.RX.Authentication";
@@ -105,7 +105,7 @@ internal sealed class AuthDevice : IDisposable {
             if (!DeviceIoControl(handle, MapBarsIoctl, IntPtr.Zero, 0, output, output.Length, out returned, IntPtr.Zero) || returned < MapResultSize)
                 throw new InvalidOperationException("RX 驱动映射失败，请检查设备状态");
             ulong size = BitConverter.ToUInt64(output, 0), address64 = BitConverter.ToUInt64(output, 24);
-            if (address64 == 0 || address64 > (ulong)long.MaxValue - RequiredBars || size < RequiredBars) throw new InvalidOperationException("RX 驱动未提供完整认证页，当前无法验证");
+            if (address64 == 0 || address64 > (ulong)long.MaxValue - RequiredBarSize || size < RequiredBarSize) throw new InvalidOperationException("RX 驱动未提供完整认证页，当前无法验证");
             address = new IntPtr(unchecked((long)address64));
             CheckStarted(instance, interfaceFlags);
             RequireProtocol(Read(0), Read(4));
